@@ -232,7 +232,7 @@ namespace PeakPacketReplay.WindowsPatch
         {
             foreach (var parameter in parameters)
                 foreach (var constraint in parameter.Constraints)
-                    generics[parameter].Constraints.Add(MapType(constraint));
+                    generics[parameter].Constraints.Add(new GenericParameterConstraint(MapType(constraint.ConstraintType)));
         }
 
         private TypeReference MapType(TypeReference original)

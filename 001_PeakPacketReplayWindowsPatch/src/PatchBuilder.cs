@@ -959,7 +959,7 @@ namespace PeakPacketReplay.WindowsPatch
             "CharacterCarrying", "CharacterClimbing", "CharacterGrabbing", "CharacterRopeHandling",
             "CharacterVineClimbing", "CharacterVoiceHandler", "CharacterHeatEmission"
         };
-        private static readonly string[] Targets =
+        internal static readonly string[] Targets =
         {
             "Assembly-CSharp.dll", "PhotonUnityNetworking.dll", "Photon3Unity3D.dll"
         };

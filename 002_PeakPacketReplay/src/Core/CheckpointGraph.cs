@@ -7,6 +7,10 @@ using System.Text;
 
 namespace PeakPacketReplay.Core
 {
+    public enum CheckpointGraphContractKind { Bytes, Reference, Sequence, Tuple }
+
+    public enum CheckpointGraphValueKind { Null, Bytes, Reference, Sequence }
+
     // Describes the value shape of one field.
     public sealed class CheckpointGraphContract
     {

@@ -3,6 +3,11 @@ using System.Collections.Generic;
 
 namespace PeakPacketReplay.Core;
 
+public interface ICheckpointGraphPreparedWrite
+{
+    void Apply();
+}
+
 public abstract class CheckpointGraphAdapter
 {
     protected CheckpointGraphAdapter(CheckpointGraphSchema schema) => Schema = schema;

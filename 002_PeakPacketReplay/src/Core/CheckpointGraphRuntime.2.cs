@@ -5,6 +5,11 @@ using System.Runtime.CompilerServices;
 
 namespace PeakPacketReplay.Core;
 
+public interface ICheckpointGraphBinder
+{
+    bool TryBind(CheckpointGraphBinding binding, string schemaKey, out object target, out string reason);
+}
+
 public static class CheckpointGraphRuntime
 {
     public static CheckpointGraphPlan Prepare(CheckpointGraphDocument graph, CheckpointGraphContext expected, CheckpointGraphRegistry registry, ICheckpointGraphBinder binder, CheckpointGraphLimits? limits = null)

@@ -1,0 +1,6 @@
+namespace PeakPacketReplay.WindowsPatch;
+
+public static class Program
+{
+    public static int Main(string[] args) => 1;
+}
