@@ -327,7 +327,7 @@ public static class ReplayInput
     /// Walks from the path up to the root and rejects any existing component that is a reparse
     /// point; missing components are skipped.
     /// </summary>
-    private static void CheckNoLinks(string path)
+    public static void CheckNoLinks(string path)
     {
         for (string current = Path.GetFullPath(path); current != null; current = Path.GetDirectoryName(current))
         {

@@ -182,9 +182,9 @@ namespace PeakPacketReplay.InGame
                     deadline.Token.ThrowIfCancellationRequested();
                     // The folder is checked for links both before and after CreateDirectory, since
                     // the directory may be made or found in between.
-                    ReplayLibrary.CheckNoLinks(downloads);
+                    ReplayInput.CheckNoLinks(downloads);
                     Directory.CreateDirectory(downloads);
-                    ReplayLibrary.CheckNoLinks(downloads);
+                    ReplayInput.CheckNoLinks(downloads);
                     // A verified replay already at the destination is returned at once, with no
                     // request and no report to the service.
                     if (destination != null && File.Exists(destination) && await Task.Run(
@@ -239,7 +239,7 @@ namespace PeakPacketReplay.InGame
                             // After this point only the caller's token can cancel, so slow local
                             // checks are never reported as a download timeout.
                             deadline.CancelAfter(Timeout.InfiniteTimeSpan);
-                            ReplayLibrary.CheckNoLinks(downloads);
+                            ReplayInput.CheckNoLinks(downloads);
                             // The file keeps a temporary name until its identity is checked, and
                             // only then is it moved to its final name.
                             File.Move(partial, complete);
@@ -558,7 +558,7 @@ namespace PeakPacketReplay.InGame
         {
             try
             {
-                ReplayLibrary.CheckNoLinks(path);
+                ReplayInput.CheckNoLinks(path);
                 ValidateDownloadedIdentity(path, item, true, cancellationToken);
                 return true;
             }
@@ -577,7 +577,7 @@ namespace PeakPacketReplay.InGame
         private static (string Path, bool Committed) CommitDownload(string complete, string destination,
             OnlineReplayItem item, CancellationToken cancellationToken)
         {
-            ReplayLibrary.CheckNoLinks(Path.GetDirectoryName(destination));
+            ReplayInput.CheckNoLinks(Path.GetDirectoryName(destination));
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
@@ -600,7 +600,7 @@ namespace PeakPacketReplay.InGame
         {
             try
             {
-                ReplayLibrary.CheckNoLinks(path);
+                ReplayInput.CheckNoLinks(path);
                 File.Delete(path);
             }
             catch (IOException) { }
