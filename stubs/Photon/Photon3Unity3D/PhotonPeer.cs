@@ -20,8 +20,6 @@ namespace ExitGames.Client.Photon
 
         public PeerStateValue PeerState { get; private set; } = PeerStateValue.Disconnected;
 
-        public int QueuedOutgoingCommands => outgoing.Count;
-
         /// <summary>
         /// Opens no socket: the peer only takes on the connected state.
         /// </summary>
