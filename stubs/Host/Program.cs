@@ -46,10 +46,12 @@ public static class HostProgram
         AssemblyLoadContext.Default.Resolving += (context, name) => folders.Select(folder => Path.Combine(folder, name.Name + ".dll"))
             .Where(File.Exists).Select(context.LoadFromAssemblyPath).FirstOrDefault();
 
+        // The game's own assemblies are the installed ones, so they are reached by name.
         if (nickname != null) Assembly.Load("Assembly-CSharp").GetType("SteamManager", true).GetProperty("Nickname").SetValue(null, nickname);
         var client = Assembly.Load("PhotonUnityNetworking").GetType("Photon.Pun.PhotonNetwork", true).GetField("NetworkingClient").GetValue(null);
         var received = client.GetType().GetEvent("EventReceived");
-        received.AddEventHandler(client, Delegate.CreateDelegate(received.EventHandlerType, typeof(HostProgram).GetMethod(nameof(PrintEvent), BindingFlags.NonPublic | BindingFlags.Static)));
+        received.AddEventHandler(client, Delegate.CreateDelegate(received.EventHandlerType,
+            typeof(HostProgram).GetMethod(nameof(PrintEvent), BindingFlags.NonPublic | BindingFlags.Static)));
         var pluginType = AssemblyLoadContext.Default.LoadFromAssemblyPath(plugin).GetTypes().Single(type => type.IsDefined(typeof(BepInPlugin)));
         // AddComponent sends Awake, as the engine does.
         var manager = new GameObject("BepInEx_Manager");
