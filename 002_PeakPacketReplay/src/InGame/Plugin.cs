@@ -53,7 +53,7 @@ private void PollLibrary(){if(panel&&waitForNickname&&Time.realtimeSinceStartupA
 /// message passes through only if it is 1 to 180 characters long and starts with a CJK Unified
 /// Ideograph (U+4E00 to U+9FFF). Anything else shows the fallback text.
 /// </summary>
-private static string FriendlyLibraryError(Exception error,string fallback){var source=error.GetBaseException();if(source is OperationCanceledException)return "已取消。";string text=source.Message;return text.Length>0&&text.Length<=180&&(int)text[0]>=0x4E00&&(int)text[0]<=0x9FFF?text:fallback;}
+private static string FriendlyLibraryError(Exception error,string fallback){var source=error.GetBaseException();if(error is OperationCanceledException||source is OperationCanceledException)return "已取消。";string text=source.Message;return text.Length>0&&text.Length<=180&&(int)text[0]>=0x4E00&&(int)text[0]<=0x9FFF?text:fallback;}
 /// <summary>
 /// The progress callback only writes while this download's source is still current. A late report
 /// from a cancelled download cannot move the bar of the next one. Downloads wait for the local
