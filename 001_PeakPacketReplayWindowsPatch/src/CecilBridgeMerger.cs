@@ -140,6 +140,7 @@ namespace PeakPacketReplay.WindowsPatch
                 if (property.GetMethod != null) copy.GetMethod = methods[property.GetMethod];
                 if (property.SetMethod != null) copy.SetMethod = methods[property.SetMethod];
                 foreach (var parameter in property.Parameters) copy.Parameters.Add(Parameter(parameter));
+                CopyAttributes(property.CustomAttributes, copy.CustomAttributes);
                 clone.Properties.Add(copy);
             }
             foreach (var evt in original.Events)
@@ -148,6 +149,7 @@ namespace PeakPacketReplay.WindowsPatch
                 if (evt.AddMethod != null) copy.AddMethod = methods[evt.AddMethod];
                 if (evt.RemoveMethod != null) copy.RemoveMethod = methods[evt.RemoveMethod];
                 if (evt.InvokeMethod != null) copy.InvokeMethod = methods[evt.InvokeMethod];
+                CopyAttributes(evt.CustomAttributes, copy.CustomAttributes);
                 clone.Events.Add(copy);
             }
             foreach (var field in original.Fields) CopyAttributes(field.CustomAttributes, fields[field].CustomAttributes);
@@ -292,9 +294,9 @@ namespace PeakPacketReplay.WindowsPatch
                 if (type is TypeDefinition declaringType)
                 {
                     // An existing definition is reused when its name, parameter count, generic
-                    // parameter count and parameter type full names all match. The return type is
-                    // not compared.
-                    var existing = declaringType.Methods.Where(m => m.Name == original.Name && m.Parameters.Count == original.Parameters.Count && m.GenericParameters.Count == original.GenericParameters.Count)
+                    // parameter count, return type full name and parameter type full names all
+                    // match.
+                    var existing = declaringType.Methods.Where(m => m.Name == original.Name && m.Parameters.Count == original.Parameters.Count && m.GenericParameters.Count == original.GenericParameters.Count && m.ReturnType.FullName == original.ReturnType.FullName)
                         .FirstOrDefault(m => m.Parameters.Select(p => p.ParameterType.FullName).SequenceEqual(original.Parameters.Select(p => p.ParameterType.FullName)));
                     if (existing != null) return existing;
                 }

@@ -108,10 +108,11 @@ private void SelectFile(string input){if(!menu||PhotonNetwork.InRoom)return;if(!
 /// </summary>
 private void Browse(string path){try{path=Path.GetFullPath(path.Trim().Trim('"'));if(File.Exists(path)){SelectFile(path);return;}if(!Directory.Exists(path)){status="找不到此文件夹。";return;}var items=new List<(string Path,bool Directory)>();foreach(var item in Directory.EnumerateFileSystemEntries(path).Take(1000)){bool directory=Directory.Exists(item);string extension=Path.GetExtension(item);if(directory||extension.Equals(".zip",StringComparison.OrdinalIgnoreCase)||extension.Equals(".peaknet",StringComparison.OrdinalIgnoreCase))items.Add((item,directory));}fileEntries=items.OrderByDescending(entry=>entry.Directory).ThenBy(entry=>Path.GetFileName(entry.Path),StringComparer.CurrentCultureIgnoreCase).ToArray();browsePath=currentDirectory=path;browsing=true;fileScroll=Vector2.zero;status="";}catch(Exception error)when(error is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException){status="无法读取此位置，请选择其他文件夹。";}}
 /// <summary>
-/// The runtime is pumped once per frame with the Photon client while playing. On a reported
-/// failure, its PlaybackPhase text becomes the message and the cursor is freed.
+/// The runtime is pumped once per frame with the Photon client while playing, until a failure
+/// reopens the panel. On a reported failure, its PlaybackPhase text becomes the message and the
+/// cursor is freed.
 /// </summary>
-private void LateUpdate(){ if(menu&&(panel||Busy))HoldMenuInput();if(!playing)return; try{pump.Invoke(null,new object[]{PhotonNetwork.NetworkingClient});var failed=runtime?.GetProperty("HasFailed")?.GetValue(null);if(failed is bool fault&&fault){status=(runtime.GetProperty("PlaybackPhase")?.GetValue(null) as string)??"回放已停止。";panel=true;ReleaseErrorPointer();}}catch(Exception caught){status="回放已停止，请退出游戏后重新打开。";panel=true;ReleaseErrorPointer();Logger.LogError("Replay pump stopped: "+caught.GetBaseException().GetType().Name);} }
+private void LateUpdate(){ if(menu&&(panel||Busy))HoldMenuInput();if(!playing||panel)return; try{pump.Invoke(null,new object[]{PhotonNetwork.NetworkingClient});var failed=runtime?.GetProperty("HasFailed")?.GetValue(null);if(failed is bool fault&&fault){status=(runtime.GetProperty("PlaybackPhase")?.GetValue(null) as string)??"回放已停止。";panel=true;ReleaseErrorPointer();}}catch(Exception caught){status="回放已停止，请退出游戏后重新打开。";panel=true;ReleaseErrorPointer();Logger.LogError("Replay pump stopped: "+caught.GetBaseException().GetType().Name);} }
 private static void ReleaseErrorPointer(){ try{typeof(Photon.Pun.PhotonNetwork).Assembly.GetType("PeakPacketReplay.NativeRuntime.NativeReplayObserver")?.GetMethod("ReleaseForTimeline")?.Invoke(null,null);}catch{} Cursor.lockState=CursorLockMode.None;Cursor.visible=true;}
 /// <summary>
 /// The scene is scanned again at most every 0.5 real-time seconds. This catches raycasters or input
