@@ -28,7 +28,7 @@ public sealed class HostFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Assert.Equal(0, WindowsPatch.Program.Main(new[] { HostTests.Built("stubs/Game/bin/{0}/netstandard2.1"),
-            HostTests.Built("002_PeakPacketReplay/src/NativeRuntime/bin/{0}/netstandard2.1/PeakPacketReplay.NativeRuntime.dll"), Patched }));
+            HostTests.Built("src/NativeRuntime/bin/{0}/netstandard2.1/PeakPacketReplay.NativeRuntime.dll"), Patched }));
         string served = Path.Combine(Folder, "served");
         HostTests.Recording(served, "ABCDEFGH", "Alice");
         HostTests.Recording(served, "BCDEFGHJ", "Bob");
@@ -119,7 +119,7 @@ public sealed class HostTests : IClassFixture<HostFixture>
         };
         var arguments = new List<string> { Built("stubs/Host/bin/{0}/net10.0/PeakPacketReplay.Host.dll") };
         if (nickname != null) arguments.AddRange(new[] { "--nickname", nickname });
-        arguments.AddRange(new[] { root, game ?? fixture.Patched, Built("002_PeakPacketReplay/src/InGame/bin/{0}/netstandard2.1/PeakPacketReplay.dll") });
+        arguments.AddRange(new[] { root, game ?? fixture.Patched, Built("src/InGame/bin/{0}/netstandard2.1/PeakPacketReplay.dll") });
         arguments.AddRange(steps);
         foreach (string argument in arguments) start.ArgumentList.Add(argument);
         start.Environment["HOME"] = home;
