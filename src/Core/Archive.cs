@@ -168,7 +168,7 @@ public sealed class ReplayArchiveWriter : IDisposable
     /// Footer is 4 + 8 + 8 + 32 = 52 bytes; InspectFile seeks back this far to find the -1 marker.
     /// </summary>
     public const int FooterBytes = sizeof(int) + sizeof(long) + sizeof(long) + 32;
-    public const int MaxPayloadBytes = 8 * 1024 * 1024;
+    public const int MaxPayloadBytes = ArchiveFormat.PayloadLimit;
     private readonly BinaryWriter writer;
     private readonly IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
     private long sequence;

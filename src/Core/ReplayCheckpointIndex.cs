@@ -225,7 +225,7 @@ namespace PeakPacketReplay.Core
                 // kind, 1 event code, 4 sender and 4 payload length. Little-endian keeps the hash
                 // independent of host byte order. The length field keeps payload boundaries
                 // unambiguous.
-                Span<byte> prefix = stackalloc byte[30];
+                Span<byte> prefix = stackalloc byte[ArchiveFormat.RecordFixedBytes];
                 for (int i = 0; i < records.Count; i++)
                 {
                     var record = records[i];
@@ -233,7 +233,7 @@ namespace PeakPacketReplay.Core
                     // are rejected and sequences[i] == i + 1.
                     if (record.Sequence != i + 1L || (record.Kind != 1 && record.Kind != 2)) throw new ArgumentException(
                         "Records must preserve their complete contiguous archive order.", nameof(records));
-                    if (record.Payload == null || record.Payload.Length == 0 || record.Payload.Length > 8388608) throw new ArgumentException(
+                    if (record.Payload == null || record.Payload.Length == 0 || record.Payload.Length > ArchiveFormat.PayloadLimit) throw new ArgumentException(
                         "Invalid record payload.", nameof(records));
                     BinaryPrimitives.WriteInt64LittleEndian(prefix[..8], record.Sequence);
                     BinaryPrimitives.WriteInt64LittleEndian(prefix[8..16], record.ElapsedTicks);
@@ -246,9 +246,9 @@ namespace PeakPacketReplay.Core
                     hash.AppendData(record.Payload);
                     sequences[i] = record.Sequence;
                     ticks[i] = record.ElapsedTicks;
-                    // Only kind-1 records whose code Risk lists add markers. They are appended
-                    // before runtime markers, so they sort first at an equal prefix.
-                    if (record.Kind == 1 && Risk(record.EventCode, out var kind))
+                    // Only kind-1 records whose code IsBoundaryEvent lists add markers. They are
+                    // appended before runtime markers, so they sort first at an equal prefix.
+                    if (record.Kind == 1 && IsBoundaryEvent(record.EventCode, out var kind))
                         AppendMarker(new ReplayBoundaryMarker(i + 1, kind, "event-" + record.EventCode), record.EventCode);
                 }
                 // The result is 64 lowercase hex characters with no dashes.
@@ -429,7 +429,7 @@ namespace PeakPacketReplay.Core
         /// <summary>
         /// Only the listed event codes yield a boundary kind; any other code adds no marker.
         /// </summary>
-        private static bool Risk(byte code, out ReplayBoundaryKind kind)
+        private static bool IsBoundaryEvent(byte code, out ReplayBoundaryKind kind)
         {
             switch (code)
             {

@@ -84,9 +84,9 @@ public static class ReplayInput
             if (!zip) { ReadRecording(disk, true, cancellationToken); return full; }
 
             CheckReplayZipDirectory(disk);
-            using (var zip2 = new ZipArchive(disk, ZipArchiveMode.Read, true))
+            using (var archive = new ZipArchive(disk, ZipArchiveMode.Read, true))
             {
-                var recording = FindRecording(zip2, out var metadata);
+                var recording = FindRecording(archive, out var metadata);
                 ValidateMetadata(metadata);
                 if (string.IsNullOrWhiteSpace(cacheDirectory)) throw new ArgumentException("回放缓存目录无效。", nameof(cacheDirectory));
                 string directory = Path.GetFullPath(cacheDirectory);
@@ -151,7 +151,7 @@ public static class ReplayInput
     /// if its comment ends exactly at end of file. The first such candidate decides: if it fails
     /// the later checks, no earlier one is tried. On success the stream is rewound to 0.
     /// </summary>
-    private static void CheckReplayZipDirectory(System.IO.Stream input)
+    private static void CheckReplayZipDirectory(Stream input)
     {
         int searchLength = (int)Math.Min(input.Length, 22 + 65535);
         input.Seek(-searchLength, SeekOrigin.End);
