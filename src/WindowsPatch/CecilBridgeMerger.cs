@@ -189,9 +189,7 @@ namespace PeakPacketReplay.WindowsPatch
             foreach (var instruction in original.Body.Instructions)
             {
                 object value = instruction.Operand;
-                // Inside this loop, target is the copied instruction and hides the target module
-                // field.
-                var target = instructions[instruction];
+                var copy = instructions[instruction];
                 switch (value)
                 {
                     case Instruction i: value = instructions[i]; break;
@@ -206,7 +204,7 @@ namespace PeakPacketReplay.WindowsPatch
                     case ParameterDefinition r: value = r.Index < 0 ? clone.Body.ThisParameter : clone.Parameters[r.Index]; break;
                     case CallSite r: value = MapCallSite(r); break;
                 }
-                target.Operand = value;
+                copy.Operand = value;
             }
             foreach (var handler in original.Body.ExceptionHandlers)
             {

@@ -131,7 +131,7 @@ namespace PeakPacketReplay.WindowsPatch
                     _ => instruction.OpCode
                 };
             }
-            var localCheckpointFog = bridge.MainModule
+            var fogCharacter = bridge.MainModule
                 .GetType("PeakPacketReplay.NativeRuntime.NativeCheckpointWorld")!.Methods
                 .Single(m => m.Name == "FogCharacter");
             var fogCharacterReads = fogSphere.Body.Instructions.Where(i =>
@@ -147,11 +147,11 @@ namespace PeakPacketReplay.WindowsPatch
                 // code continues with.
                 fogSphere.Body.GetILProcessor().InsertAfter(
                     read,
-                    Instruction.Create(OpCodes.Call, game.MainModule.ImportReference(localCheckpointFog)));
+                    Instruction.Create(OpCodes.Call, game.MainModule.ImportReference(fogCharacter)));
             }
             manifest.Hooks.Add("FogSphere.SetSharderVars local character reads => no affliction side effects during checkpoint-only shader restoration");
             var observerHold = game.MainModule.ImportReference(
-                bridge.MainModule.GetType("PeakPacketReplay.NativeRuntime.NativeReplayObserver")!.Methods
+                bridge.MainModule.GetType(ObserverType)!.Methods
                     .Single(m => m.Name == "ShouldHoldObservedEnvironment"));
             // Zone updates are skipped while ShouldHoldObservedEnvironment returns true.
             foreach (var zoneType in new[] { "SpecialDayManager", "SpecialDayZone" })
@@ -337,15 +337,15 @@ namespace PeakPacketReplay.WindowsPatch
             // and the second on Hand_L. That makes hand index 0 right and 1 left in the joint
             // observer. The check expects "constant; call GetBodypartRig; callvirt get_gameObject"
             // directly before each AddComponent.
-            foreach (var role in new[] { (Index: 0, Value: System.Convert.ToInt32(bodypart.Fields.Single(f => f.Name == "Hand_R").Constant)),
-                                         (Index: 1, Value: System.Convert.ToInt32(bodypart.Fields.Single(f => f.Name == "Hand_L").Constant)) })
+            foreach (var role in new[] { (Index: 0, Value: Convert.ToInt32(bodypart.Fields.Single(f => f.Name == "Hand_R").Constant)),
+                                         (Index: 1, Value: Convert.ToInt32(bodypart.Fields.Single(f => f.Name == "Hand_L").Constant)) })
             {
-                var join = jointCreates[role.Index];
-                if (join.OpCode != OpCodes.Callvirt || join.Previous.Operand is not MethodReference gameObjectRead ||
+                var jointCreate = jointCreates[role.Index];
+                if (jointCreate.OpCode != OpCodes.Callvirt || jointCreate.Previous.Operand is not MethodReference gameObjectRead ||
                     gameObjectRead.FullName != "UnityEngine.GameObject UnityEngine.Component::get_gameObject()" ||
-                    join.Previous.Previous.Operand is not MethodReference rigLookup ||
+                    jointCreate.Previous.Previous.Operand is not MethodReference rigLookup ||
                     rigLookup.FullName != "UnityEngine.Rigidbody Character::GetBodypartRig(BodypartType)" ||
-                    IntegerConstant(join.Previous.Previous.Previous) != role.Value)
+                    IntegerConstant(jointCreate.Previous.Previous.Previous) != role.Value)
                     throw new InvalidDataException("Native attachment hand role/target changed.");
             }
             var beginAttach = observers!.Methods.Single(m => m.Name == "ObserveItemAttachBegin");
@@ -431,10 +431,10 @@ namespace PeakPacketReplay.WindowsPatch
             // The observer consumes the copy of the new BreakableHelper; the original stays on the
             // stack for the existing owner assignment.
             var il = breakable.Body.GetILProcessor();
-            var dupGuard = Instruction.Create(OpCodes.Dup);
-            il.InsertAfter(create, dupGuard);
+            var dupHelper = Instruction.Create(OpCodes.Dup);
+            il.InsertAfter(create, dupHelper);
             var loadOwner = Instruction.Create(OpCodes.Ldarg_0);
-            il.InsertAfter(dupGuard, loadOwner);
+            il.InsertAfter(dupHelper, loadOwner);
             il.InsertAfter(loadOwner, Instruction.Create(OpCodes.Call, game.ImportReference(helperBinding)));
             breakable.Body.MaxStackSize = Math.Max(3, breakable.Body.MaxStackSize);
             manifest.Hooks.Add(breakable.FullName + " => experimental helper factory provenance; original helper/owner assignment retained");
@@ -840,7 +840,7 @@ namespace PeakPacketReplay.WindowsPatch
             var original = method.Body;
             var extracted = new MethodDefinition(
                 "__PeakNativeOriginal_" + method.Name + "_" +
-                    (uint)method.MetadataToken.ToUInt32(),
+                    method.MetadataToken.ToUInt32(),
                 MethodAttributes.Private | MethodAttributes.HideBySig |
                     (method.IsStatic ? MethodAttributes.Static : 0),
                 method.ReturnType)
@@ -965,9 +965,9 @@ namespace PeakPacketReplay.WindowsPatch
         };
         private static void PatchHiddenAvatar(ModuleDefinition game, ModuleDefinition bridge, PatchManifest manifest)
         {
-            var observer = bridge.GetType(AvatarType) ??
+            var avatar = bridge.GetType(AvatarType) ??
                 throw new InvalidDataException("Hidden replay avatar adapter is missing from bridge input.");
-            var isEnabled = game.ImportReference(observer.Methods.Single(m => m.Name == "ShouldSuppressBehaviour"));
+            var shouldSuppress = game.ImportReference(avatar.Methods.Single(m => m.Name == "ShouldSuppressBehaviour"));
             // Each listed type must exist. Its Update, FixedUpdate and LateUpdate must be
             // parameterless void instance methods.
             foreach (var typeName in AvatarBehaviourTypes)
@@ -977,19 +977,19 @@ namespace PeakPacketReplay.WindowsPatch
                 {
                     if (method.IsStatic || method.HasParameters || method.ReturnType.MetadataType != MetadataType.Void)
                         throw new NotSupportedException("Unsupported native avatar tick: " + method.FullName);
-                    PrefixHandledInstance(method, isEnabled);
+                    PrefixHandledInstance(method, shouldSuppress);
                     manifest.Hooks.Add(method.FullName + " => suppress hidden replay avatar only");
                 }
-            var status = game.GetType("CharacterAfflictions");
+            var afflictions = game.GetType("CharacterAfflictions");
             foreach (var name in new[] { "AddAffliction", "AddStatus" })
             {
-                var methods = status.Methods.Where(m => m.Name == name).ToArray();
-                if (methods.Length == 0) throw new MissingMethodException(status.FullName, name);
+                var methods = afflictions.Methods.Where(m => m.Name == name).ToArray();
+                if (methods.Length == 0) throw new MissingMethodException(afflictions.FullName, name);
                 foreach (var method in methods)
                 {
                     // The guard receives the afflicted instance, so only the hidden avatar ignores
                     // the effect.
-                    PrefixBlocked(method, isEnabled, passInstance: true);
+                    PrefixBlocked(method, shouldSuppress, passInstance: true);
                     manifest.Hooks.Add(method.FullName + " => ignore external status effects on hidden replay avatar only");
                 }
             }
@@ -1002,24 +1002,24 @@ namespace PeakPacketReplay.WindowsPatch
                      })
             {
                 var method = playerHandler.Methods.Single(m => m.Name == pair.source && !m.HasParameters);
-                FilterReturn(method, game.ImportReference(observer.Methods.Single(m => m.Name == pair.hook)));
+                FilterReturn(method, game.ImportReference(avatar.Methods.Single(m => m.Name == pair.hook)));
                 manifest.Hooks.Add(method.FullName + " => exclude hidden replay avatar from participant enumeration");
             }
             var localVoice = game.GetType("VoiceClientHandler")?.Methods.Single(m => m.Name == "LocalPlayerAssigned") ??
                              throw new InvalidDataException("Native local voice registration is unavailable.");
-            PrefixBlocked(localVoice, game.ImportReference(observer.Methods.Single(m => m.Name == "IsEnabled")));
+            PrefixBlocked(localVoice, game.ImportReference(avatar.Methods.Single(m => m.Name == "IsEnabled")));
             manifest.Hooks.Add(localVoice.FullName + " => no local voice registration during hidden-avatar replay");
-            var mapStart = game.GetType("MapHandler")?.Methods.Single(m => m.Name == "Update" && !m.HasParameters) ??
+            var mapUpdate = game.GetType("MapHandler")?.Methods.Single(m => m.Name == "Update" && !m.HasParameters) ??
                 throw new InvalidDataException("Native map update is unavailable.");
-            GuardMapSettlement(mapStart, game.ImportReference(observer.Methods.Single(m => m.Name == "IsEnabled")));
-            manifest.Hooks.Add(mapStart.FullName + " => retain world initialization; hidden avatar does not decide local run settlement");
-            var runStart = game.GetType("RunManager") ?? throw new InvalidDataException("Native run manager is unavailable.");
-            var runStarter = runStart.Methods.Single(m => m.Name == "StartRun" && !m.HasParameters);
-            var runStarted = runStart.Fields.SingleOrDefault(f => f.Name == "runStarted" && !f.IsStatic &&
+            GuardMapSettlement(mapUpdate, game.ImportReference(avatar.Methods.Single(m => m.Name == "IsEnabled")));
+            manifest.Hooks.Add(mapUpdate.FullName + " => retain world initialization; hidden avatar does not decide local run settlement");
+            var runManager = game.GetType("RunManager") ?? throw new InvalidDataException("Native run manager is unavailable.");
+            var runStarter = runManager.Methods.Single(m => m.Name == "StartRun" && !m.HasParameters);
+            var runStarted = runManager.Fields.SingleOrDefault(f => f.Name == "runStarted" && !f.IsStatic &&
                 f.FieldType.MetadataType == MetadataType.Boolean) ??
                 throw new InvalidDataException("Native run-started state is unavailable.");
             GuardRepeatedRunStart(runStarter, runStarted,
-                game.ImportReference(observer.Methods.Single(m => m.Name == "IsEnabled")));
+                game.ImportReference(avatar.Methods.Single(m => m.Name == "IsEnabled")));
             manifest.Hooks.Add(runStarter.FullName + " => initialize once during hidden-avatar replay");
         }
         /// <summary>
