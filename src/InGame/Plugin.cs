@@ -53,7 +53,7 @@ private void PollLibrary(){if(panel&&waitForNickname&&Time.realtimeSinceStartupA
 /// message passes through only if it is 1 to 180 characters long and starts with a CJK Unified
 /// Ideograph (U+4E00 to U+9FFF). Anything else shows the fallback text.
 /// </summary>
-private static string FriendlyLibraryError(Exception error,string fallback){var source=error.GetBaseException();if(error is OperationCanceledException||source is OperationCanceledException)return "已取消。";string text=source.Message;return text.Length>0&&text.Length<=180&&(int)text[0]>=0x4E00&&(int)text[0]<=0x9FFF?text:fallback;}
+private static string FriendlyLibraryError(Exception error,string fallback){var source=error.GetBaseException();if(error is OperationCanceledException||source is OperationCanceledException)return "已取消。";string text=source.Message;return text.Length>0&&text.Length<=180&&text[0]>=0x4E00&&text[0]<=0x9FFF?text:fallback;}
 /// <summary>
 /// The progress callback only writes while this download's source is still current. A late report
 /// from a cancelled download cannot move the bar of the next one. Downloads wait for the local
@@ -143,7 +143,7 @@ Fill(new Rect(0,0,width,height),new Color(.08f,.065f,.05f,.73f));if(playing||!Re
 var bounds=new Rect((width-860)/2,(height-548)/2,860,548);DrawFrame(bounds);GUI.BeginGroup(bounds);try{
 GUI.Label(new Rect(28,20,450,49),browsing?"打开本地录像":"录像库",titleStyle);
 GUI.Label(new Rect(28,68,800,29),browsing?"选择录像 ZIP 或 .peaknet 文件":(detectedName.Length==0?"按房主昵称查找线上录像":"当前玩家  ·  "+detectedName),noteStyle);
-bool closeButton=ActionButton(new Rect(734,26,98,39),"关闭  Esc",false,!Busy);if(closeButton)ClosePanel();if(browsing)DrawLibraryFiles();else DrawLibraryRecordings();Fill(new Rect(28,483,804,1),Local);DrawLibraryFooter();}finally{GUI.EndGroup();}}finally{GUI.matrix=oldMatrix;GUI.color=oldColor;GUI.enabled=oldEnabled;GUI.depth=oldDepth;} }
+if(ActionButton(new Rect(734,26,98,39),"关闭  Esc",false,!Busy))ClosePanel();if(browsing)DrawLibraryFiles();else DrawLibraryRecordings();Fill(new Rect(28,483,804,1),Local);DrawLibraryFooter();}finally{GUI.EndGroup();}}finally{GUI.matrix=oldMatrix;GUI.color=oldColor;GUI.enabled=oldEnabled;GUI.depth=oldDepth;} }
 /// <summary>
 /// The non-short-circuit | makes the search button draw on every event, even when Enter triggers
 /// the search. This keeps IMGUI control ids stable between layout and repaint. Rows are 66 high (61

@@ -111,7 +111,7 @@ namespace PeakPacketReplay.InGame
                 {
                     using (var request = Request(HttpMethod.Post, "/api/navigation/replays/search"))
                     {
-                        var body = Newtonsoft.Json.JsonConvert.SerializeObject(new { hostName = normalized });
+                        var body = JsonConvert.SerializeObject(new { hostName = normalized });
                         request.Content = new StringContent(body, Utf8, "application/json");
                         using (var response = await client.SendAsync(request,
                             HttpCompletionOption.ResponseHeadersRead, deadline.Token).ConfigureAwait(false))
@@ -218,8 +218,7 @@ namespace PeakPacketReplay.InGame
                             var size = expectedLength.Value;
                             // The free space is checked against the expected size before the file
                             // is created.
-                            var availableBytes = ReplayInput.AvailableDiskBytes(downloads);
-                            if (availableBytes < size)
+                            if (ReplayInput.AvailableDiskBytes(downloads) < size)
                                 throw new IOException("本地空间不足，无法下载录像。");
                             using (var input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                             using (var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write,
@@ -413,7 +412,7 @@ namespace PeakPacketReplay.InGame
                         // a valid date no earlier than startedUtc.
                         DateTimeOffset? completed = value["completedUtc"] == null
                             || value["completedUtc"].Type == JTokenType.Null
-                            ? (DateTimeOffset?)null : ParseDate(String(value, "completedUtc"));
+                            ? null : ParseDate(String(value, "completedUtc"));
                         if (completed.HasValue && completed.Value < started) throw InvalidList();
                         long? zipBytes = null;
                         if (value["zipBytes"] != null && value["zipBytes"].Type != JTokenType.Null)
@@ -531,7 +530,7 @@ namespace PeakPacketReplay.InGame
                 // Progress is capped at 0.99 so that 1 is reported only by the caller, after
                 // validation and commit.
                 progress?.Report(Math.Min(0.99, (double)total
-                    / (double)(contentLength ?? maximum)));
+                    / (contentLength ?? maximum)));
             }
             // The body must be non-empty and, when a length is known, exactly that long. A stream
             // that ends early is rejected here and not treated as complete.
