@@ -612,9 +612,9 @@ namespace PeakPacketReplay.Core
             WriteString(writer, contract.Key); writer.Write((byte)contract.Kind);
             writer.Write(contract.Nullable); writer.Write(contract.Minimum);
             writer.Write(contract.Maximum); writer.Write(contract.ReferenceSchemas.Count);
-            foreach (var id in contract.ReferenceSchemas.OrderBy(x => x, StringComparer.Ordinal))
+            foreach (var schema in contract.ReferenceSchemas.OrderBy(x => x, StringComparer.Ordinal))
             {
-                WriteString(writer, id);
+                WriteString(writer, schema);
             }
             writer.Write(contract.Children.Count);
             foreach (var child in contract.Children) { WriteContract(writer, child); }
